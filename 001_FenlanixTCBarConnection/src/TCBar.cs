@@ -1,0 +1,9 @@
+namespace FenlanixTCBar
+{
+    /// <summary>
+    /// The bar device whose feedback ProcessFeedback handles.
+    /// </summary>
+    public class TCBar
+    {
+    }
+}
