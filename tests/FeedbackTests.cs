@@ -1,5 +1,4 @@
-using System.Collections.Generic;
-using System.Linq;
+using System.Collections.Concurrent;
 using IxroRex;
 using IxroRex.JSON;
 using Newtonsoft.Json.Linq;
@@ -8,15 +7,9 @@ using Xunit;
 // Feedback jobs 2-6 through the ProcessFeedback that TCC joins, and the rules they rest on.
 public class FeedbackTests
 {
-    readonly TCC Tcc = new TCC();
-    readonly List<string> Fired = new List<string>();
-
-    public FeedbackTests()
-    {
-        Tcc.Initialize("127.0.0.1", "secret");
-        foreach (var property in typeof(TCC).GetProperties().Where(p => p.PropertyType == typeof(TCC.TriggerDelegate)))
-            property.SetValue(Tcc, (TCC.TriggerDelegate)(() => Fired.Add(property.Name)));
-    }
+    readonly Module Module = new Module();
+    TCC Tcc => Module.Tcc;
+    ConcurrentQueue<string> Fired => Module.Fired;
 
     void Feed(string json) => Tcc.Feedback.ProcessData(JObject.Parse(json));
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Crestron.SimplSharp;
 using System.IO;
 using System.Threading;
@@ -251,8 +252,8 @@ namespace IxroRex.Connection
             if (!SubscriptionList.Contains(FormatListItem(APICommands.apiAudioInputMicExclusionZones))) { SubscriptionList.Add(FormatListItem(APICommands.apiAudioInputMicExclusionZones)); }
             if (!SubscriptionList.Contains(FormatListItem(APICommands.apiAudioInputMicPriorityZones))) { SubscriptionList.Add(FormatListItem(APICommands.apiAudioInputMicPriorityZones)); }
 
-            // Join all the entries in .. the list together
-            string joinedList = string.Join(",", SubscriptionList);
+            // Join all the entries in .. the list together, each quoted once (the device's list read back holds plain paths)
+            string joinedList = string.Join(",", SubscriptionList.Select(FormatListItem).Distinct());
             joinedList = "[" + joinedList + "]";
 
             if (Tcc._debug) CrestronConsole.PrintLine("joinedList: {0}\n", joinedList);
