@@ -50,6 +50,16 @@ public class ConnectionTests : IClassFixture<DeviceFixture>, IDisposable
     });
 
     [Fact]
+    public Task FailedRequestReportsTheSessionDown() => Task.Run(() =>
+    {
+        // Nothing listens on 127.0.0.2:443; the status starts up so that the report of down shows.
+        Module unreachable = new Module("127.0.0.2") { SessionUp = true };
+        unreachable.Tcc.StartSubscriptions();
+
+        Assert.True(unreachable.WaitFor(() => !unreachable.SessionUp));
+    });
+
+    [Fact]
     public Task AddAndRemoveTracking() => Task.Run(() =>
     {
         Connect();

@@ -32,9 +32,10 @@ public class FeedbackTests
     public void LedRing()
     {
         Feed(@"{""/api/device/leds/ring"":{""brightness"":80,""micCustom"":{""color"":""Blue"",""enabled"":true},""micOn"":{""color"":""lightGreen""},""micMute"":{""color"":""red""}}}");
+        Feed(@"{""/api/device/leds/ring"":{""brightness"":40}}");
 
-        Assert.Equal(new short[] { 80, 3, 1, 1, 4 }, new[] { Tcc.LEDBrightness, Tcc.LEDCustomColor, Tcc.LEDCustomColorActive, Tcc.LEDMicOnColor, Tcc.LEDMicMuteColor });
-        Assert.Equal(new[] { "OnDeviceLEDUpdate" }, Fired);
+        Assert.Equal(new short[] { 40, 3, 1, 1, 4 }, new[] { Tcc.LEDBrightness, Tcc.LEDCustomColor, Tcc.LEDCustomColorActive, Tcc.LEDMicOnColor, Tcc.LEDMicMuteColor });
+        Assert.Equal(new[] { "OnDeviceLEDUpdate", "OnDeviceLEDUpdate" }, Fired);
     }
 
     [Fact]
@@ -95,15 +96,12 @@ public class FeedbackTests
     [Fact]
     public void MessageBreakingOffKeepsEarlierValuesAndSkipsTrigger()
     {
-        Tcc.LEDCustomColor = 5;
         Tcc.ExclusionZone[3] = 1;
         Tcc.AudioEqLevels = new short[] { 7 };
 
-        Feed(@"{""/api/device/leds/ring"":{""brightness"":40}}");
         Feed(@"{""/api/audio/inputs/microphone/exclusionZones"":[{""enabled"":true},{""enabled"":true},{""enabled"":true}]}");
         Feed(@"{""/api/audio/equalizer"":{""gains"":[1,40000]}}");
 
-        Assert.Equal(new short[] { 40, 5 }, new[] { Tcc.LEDBrightness, Tcc.LEDCustomColor });
         Assert.Equal(new short[] { 1, 1, 1, 1, 0 }, Tcc.ExclusionZone);
         Assert.Equal(new short[] { 7 }, Tcc.AudioEqLevels);
         Assert.Empty(Fired);

@@ -14,9 +14,9 @@ sealed class Module
     public volatile bool SessionUp;
     readonly AutoResetEvent Signal = new AutoResetEvent(false);
 
-    public Module()
+    public Module(string address = "127.0.0.1")
     {
-        Tcc.Initialize("127.0.0.1", Password);
+        Tcc.Initialize(address, Password);
         foreach (var property in typeof(TCC).GetProperties().Where(p => p.PropertyType == typeof(TCC.TriggerDelegate)))
             property.SetValue(Tcc, (TCC.TriggerDelegate)(() => { Fired.Enqueue(property.Name); Signal.Set(); }));
         Tcc.SessionStatusEvent.SessionStatusUpdate += (sender, e) => { SessionUp = e.SessionStateData; Signal.Set(); };

@@ -273,14 +273,13 @@ namespace IxroRex.Connection
                     // outside the short range, which aborts the whole LED update.
                     Tcc.LEDBrightness = (short)jObj["/api/device/leds/ring"]["brightness"];
                 }
-                // The indexer on a missing "micCustom" (or "micOn"/"micMute") object throws rather
-                // than returning null, which skips the remaining LED fields and the trigger.
-                // Values set earlier in this block, such as brightness, stay assigned.
-                if (jObj["/api/device/leds/ring"]["micCustom"]["color"] != null)
+                // A missing "micCustom", "micOn" or "micMute" object leaves its stored values
+                // unchanged, like any other missing field.
+                if (jObj["/api/device/leds/ring"]["micCustom"]?["color"] != null)
                 {
                     Tcc.LEDCustomColor = ColorConverter(jObj["/api/device/leds/ring"]["micCustom"]["color"].ToString());
                 }
-                if (jObj["/api/device/leds/ring"]["micCustom"]["enabled"] != null)
+                if (jObj["/api/device/leds/ring"]["micCustom"]?["enabled"] != null)
                 {
                     if ((bool)jObj["/api/device/leds/ring"]["micCustom"]["enabled"] == true)
                     {
@@ -291,11 +290,11 @@ namespace IxroRex.Connection
                         Tcc.LEDCustomColorActive = 0;
                     }
                 }
-                if (jObj["/api/device/leds/ring"]["micOn"]["color"] != null)
+                if (jObj["/api/device/leds/ring"]["micOn"]?["color"] != null)
                 {
                     Tcc.LEDMicOnColor = ColorConverter(jObj["/api/device/leds/ring"]["micOn"]["color"].ToString());
                 }
-                if (jObj["/api/device/leds/ring"]["micMute"]["color"] != null)
+                if (jObj["/api/device/leds/ring"]["micMute"]?["color"] != null)
                 {
                     Tcc.LEDMicMuteColor = ColorConverter(jObj["/api/device/leds/ring"]["micMute"]["color"].ToString());
                 }

@@ -87,6 +87,7 @@ namespace IxroRex.Connection
                     using (HttpResponseMessage response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead))
                     {
                         if (Tcc._debug) CrestronConsole.PrintLine("StartSubscriptions Request Sent\n");
+                        response.EnsureSuccessStatusCode();
 
                         //Update State to true
                         SessionStatusEvent.UpdateSessionState(true);
@@ -143,6 +144,8 @@ namespace IxroRex.Connection
                     // Log Error
                     ErrorLog.Error("StartSubscriptions e.message: {0}\n", e.Message);
                     CrestronConsole.PrintLine("StartSubscriptions e.message: {0}\n", e.Message);
+                    SessionUUID = null;
+                    SessionStatusEvent.UpdateSessionState(false);
                 }
             }
         }
