@@ -176,8 +176,8 @@ namespace IxroRex.Connection
             {
                 if (jObj["/api/device/identification"]["visual"] != null)
                 {
-                    // The explicit bool cast throws if "visual" is not a JSON boolean. The trigger
-                    // sits inside this check, so it fires only when "visual" is present.
+                    // The explicit bool cast throws if "visual" cannot be read as a boolean. The
+                    // trigger sits inside this check, so it fires only when "visual" is present.
                     if ((bool)jObj["/api/device/identification"]["visual"] == true)
                         Tcc.DeviceVisual = 1;
                     else
@@ -313,7 +313,7 @@ namespace IxroRex.Connection
             {
                 if (jObj["/api/audio/inputs/microphone/level"]["peak"] != null)
                 {
-                    // The cast to int truncates a fractional peak, for example -12.7 becomes -12.
+                    // The cast to int rounds a fractional peak, for example -12.7 becomes -13.
                     // Convert.ToInt16 then throws an OverflowException if the value is outside
                     // -32768..32767, and the trigger is skipped.
                     Tcc.AudioLeveldB = Convert.ToInt16((int)jObj["/api/audio/inputs/microphone/level"]["peak"]);
@@ -435,8 +435,7 @@ namespace IxroRex.Connection
             {
                 if (jObj["/api/audio/inputs/microphone/beam/direction"]["azimuth"] != null)
                 {
-                    // Fractional angles are truncated toward zero by the int cast, for example
-                    // 45.9 becomes 45.
+                    // Fractional angles are rounded by the int cast, for example 45.9 becomes 46.
                     Tcc.BeamAzimuth = Convert.ToInt16((int)jObj["/api/audio/inputs/microphone/beam/direction"]["azimuth"]);
                 }
                 if (jObj["/api/audio/inputs/microphone/beam/direction"]["elevation"] != null)
