@@ -64,7 +64,7 @@ namespace IxroRex.Connection
             HttpClientHandler handler = new HttpClientHandler()
             {
                  ClientCertificateOptions = ClientCertificateOption.Manual,
-                 ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                 ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
                  {
                     return true; // Bypass SSL
                  }
@@ -159,7 +159,7 @@ namespace IxroRex.Connection
                 HttpClientHandler handler = new HttpClientHandler
                 {
                     ClientCertificateOptions = ClientCertificateOption.Manual,
-                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
                     {
                         return true; // Bypass SSL, but be cautious in production
                     }
@@ -198,7 +198,7 @@ namespace IxroRex.Connection
                 HttpClientHandler handler = new HttpClientHandler
                 {
                     ClientCertificateOptions = ClientCertificateOption.Manual,
-                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
                     {
                         return true; // Bypass SSL, but be cautious in production
                     }
@@ -274,7 +274,7 @@ namespace IxroRex.Connection
                 HttpClientHandler handler = new HttpClientHandler
                 {
                     ClientCertificateOptions = ClientCertificateOption.Manual,
-                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
                     {
                         return true; // Bypass SSL
                     }
@@ -312,7 +312,7 @@ namespace IxroRex.Connection
                 HttpClientHandler handler = new HttpClientHandler
                 {
                     ClientCertificateOptions = ClientCertificateOption.Manual,
-                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
                     {
                         return true; // Bypass SSL, but be cautious in production
                     }
@@ -382,7 +382,7 @@ namespace IxroRex.Connection
                 HttpClientHandler handler = new HttpClientHandler
                 {
                     ClientCertificateOptions = ClientCertificateOption.Manual,
-                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
                     {
                         return true; // Bypass SSL, but be cautious in production
                     }
@@ -417,7 +417,7 @@ namespace IxroRex.Connection
                 HttpClientHandler handler = new HttpClientHandler
                 {
                     ClientCertificateOptions = ClientCertificateOption.Manual,
-                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                    ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
                     {
                         return true; // Bypass SSL
                     }
