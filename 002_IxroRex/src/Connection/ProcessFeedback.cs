@@ -36,7 +36,7 @@ namespace IxroRex.Connection
             if (jObj["sessionUUID"] != null)
             {
                 if (Tcc._debug) CrestronConsole.PrintLine("_sessionUUID: {0}\n", jObj["sessionUUID"].ToString());
-                SessionIdEvent.UpdateSessionIData(jObj["sessionUUID"].ToString());
+                SessionIdEvent.UpdateSessionIDData(jObj["sessionUUID"].ToString());
             }
 
             // Only the first matching key is handled; a message carrying several API keys updates

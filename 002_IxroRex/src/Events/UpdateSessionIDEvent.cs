@@ -10,7 +10,7 @@ namespace IxroRex.Events
     {
         public event EventHandler<UpdateSessionIDEventArgs> SessionIDUpdate;
 
-        public void UpdateSessionIData(string sessionUUID)
+        public void UpdateSessionIDData(string sessionUUID)
         {
             SessionIDUpdate?.Invoke(this, new UpdateSessionIDEventArgs(sessionUUID));
         }
