@@ -21,9 +21,9 @@ public sealed class DeviceFixture : IAsyncLifetime
     public Task DisposeAsync() => Device.StopAsync();
 }
 
-// Jobs 1, 7, 8 and 9 through TCC's start methods, as the example calls them. Each test runs on the
-// thread pool as a control program would: under xunit's synchronization context, the test would
-// wait for the module's stream to end.
+// Connecting, tracking, commands and reconnecting through TCC's start methods, as the example
+// calls them. Each test runs on the thread pool as a control program would: under xunit's
+// synchronization context, the test would wait for the module's stream to end.
 public class ConnectionTests : IClassFixture<DeviceFixture>, IDisposable
 {
     readonly Module Module = new Module();

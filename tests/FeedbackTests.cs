@@ -4,7 +4,8 @@ using IxroRex.JSON;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-// Feedback jobs 2-6 through the ProcessFeedback that TCC joins, and the rules they rest on.
+// Device information, LED, audio, microphone and passthrough feedback through the ProcessFeedback
+// that TCC joins, and the rules they rest on.
 public class FeedbackTests
 {
     readonly Module Module = new Module();
